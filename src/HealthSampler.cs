@@ -175,7 +175,7 @@ class HealthSampler
             }
             var m = new PMC { cb = Marshal.SizeOf(typeof(PMC)) };
             // PrivateUsage is in bytes; dividing by 1048576 gives MB.
-            if (GetProcessMemoryInfo(p.h, out m, m.cb)) mem[p.kind] += m.PrivateUsage.ToUInt64() / 1048576.0;
+            if (GetProcessMemoryInfo(p.h, out m, m.cb)) mem[p.kind] += (ulong)m.PrivateUsage / 1048576.0;
             // A process is counted even if both time and memory queries fail.
             cnt[p.kind]++;
         }
