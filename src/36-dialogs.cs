@@ -12,11 +12,11 @@ class DarkDialog : Form
     [DllImport("user32")] static extern bool ReleaseCapture();
     [DllImport("user32")] static extern IntPtr SendMessage(IntPtr h, int msg, IntPtr w, IntPtr l);
 
-    static Color Bg { get { return Look.Pick(Color.FromArgb(28, 29, 34), Color.FromArgb(255, 255, 255)); } }
+    internal static Color Bg { get { return Look.Pick(Color.FromArgb(28, 29, 34), Color.FromArgb(255, 255, 255)); } }
     internal static Color Foot { get { return Look.Pick(Color.FromArgb(22, 23, 27), Color.FromArgb(243, 243, 245)); } }
-    static Color Tx { get { return Look.Pick(Color.FromArgb(241, 242, 245), Color.FromArgb(27, 28, 31)); } }
-    static Color Tx2 { get { return Look.Pick(Color.FromArgb(185, 188, 198), Color.FromArgb(68, 71, 79)); } }
-    static Color NoBg { get { return Look.Pick(Color.FromArgb(22, 23, 27), Color.FromArgb(228, 230, 234)); } }
+    internal static Color Tx { get { return Look.Pick(Color.FromArgb(241, 242, 245), Color.FromArgb(27, 28, 31)); } }
+    internal static Color Tx2 { get { return Look.Pick(Color.FromArgb(185, 188, 198), Color.FromArgb(68, 71, 79)); } }
+    internal static Color NoBg { get { return Look.Pick(Color.FromArgb(22, 23, 27), Color.FromArgb(228, 230, 234)); } }
 
     public static bool Ask(string title, string text, string ok, string cancel)
     {
