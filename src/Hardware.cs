@@ -29,15 +29,13 @@ internal static class Hardware
     }
 
     /// <summary>
-    /// Any user flag file left over is deleted here, so UserOff is always false after start.
+    /// UserOff comes from the user's flag file, written by SetGpu(false) for the next start.
     /// </summary>
     static Hardware()
     {
-        UserOff = false;
         try
         {
-            if (File.Exists(Flag))
-                File.Delete(Flag);
+            UserOff = File.Exists(Flag);
         }
         catch
         {

@@ -24,7 +24,7 @@ static class Installer
     const string RunKey = "Software\\Microsoft\\Windows\\CurrentVersion\\Run";
     static readonly string RunName = TestRoot != null ? "Lordanex-test" : "Lordanex";
     static readonly string LegacyRunName = TestRoot != null ? "Talkie-test" : "Talkie";
-    static readonly string[] ProtoKeys = new[] { "Software\\Classes\\lordanex", "Software\\Classes\\talkie" };
+    static readonly string[] ProtoKeys = new[] { "Software\\Classes\\chatkie", "Software\\Classes\\talkie" };
     // Başlat menüsü / masaüstü kısayolları.
     static string StartDir { get { return TestRoot != null ? TestRoot : Environment.GetFolderPath(Environment.SpecialFolder.Programs); } }
     static string DeskDir { get { return TestRoot != null ? Path.Combine(TestRoot, "Desktop") : Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory); } }
@@ -42,10 +42,11 @@ static class Installer
         if (File.Exists(OldDesktopLnk)) { Shortcut(DesktopLnk); try { File.Delete(OldDesktopLnk); } catch { } }
     }
 
-    // Çalışan ana pencere, başlığına göre bulunur. Geri dönüşü: Talkie.
+    // Çalışan ana pencere, başlığına göre bulunur: Chatkie; geri dönüşleri Lordanex, Talkie.
     public static IntPtr MainWindow()
     {
-        IntPtr h = FindWindow(null, "Lordanex");
+        IntPtr h = FindWindow(null, "Chatkie");
+        if (h == IntPtr.Zero) h = FindWindow(null, "Lordanex");
         return h == IntPtr.Zero ? FindWindow(null, "Talkie") : h;
     }
 
@@ -299,7 +300,7 @@ static class Installer
         return (si.dwFlags & 1) != 0 && (si.wShowWindow == 2 || si.wShowWindow == 6 || si.wShowWindow == 7 || si.wShowWindow == 11);  // SW_SHOWMINIMIZED/MINIMIZE/SHOWMINNOACTIVE/FORCEMINIMIZE
     }
 
-    // lordanex:// ve talkie:// davet bağlantılarını kurulu exe'ye bağlar (yalnız HKCU, sınamada atlanır).
+    // chatkie:// ve talkie:// davet bağlantılarını kurulu exe'ye bağlar (yalnız HKCU, sınamada atlanır).
     static void RegisterProtocol()
     {
         if (TestRoot != null) return;
