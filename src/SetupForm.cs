@@ -26,11 +26,13 @@ class SetupForm : DrawnForm
         ClientSize = new Size(Dpi.S(k, 500), Dpi.S(k, 300));
 
         ok = new FlatButton("Kur", Accent, Color.White, k);
-        no = new FlatButton("Vazgeç", DarkDialog.NoBg, DarkDialog.Tx2, k) { DialogResult = DialogResult.Cancel };
+        no = new FlatButton("Vazgeç", DarkDialog.NoBg, DarkDialog.Tx2, k);
         int y = ClientSize.Height - Dpi.S(k, 54), h = Dpi.S(k, 38);
         ok.SetBounds(ClientSize.Width - Dpi.S(k, 24) - Dpi.S(k, 140), y, Dpi.S(k, 140), h);
         no.SetBounds(ok.Left - Dpi.S(k, 8) - Dpi.S(k, 100), y, Dpi.S(k, 100), h);
+        // Sihirbaz Application.Run ile açılır, kalıcı (modal) değildir: DialogResult kapatmaz, düğmeler kendisi kapatır.
         ok.Click += (s, e) => { if (done) Close(); else Install(); };
+        no.Click += (s, e) => Close();
         Controls.Add(ok); Controls.Add(no);
         AcceptButton = ok; CancelButton = no;
 
