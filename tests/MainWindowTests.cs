@@ -156,6 +156,8 @@ public class MainWindowTests
         using (var a = new App(t))
         {
             a.Wait("\"t\":\"hello\"");
+            // The GPU meter runs, but its counters (pdh) are Windows': samples carry no "gpu" here.
+            a.Send("health-panel|1");
             string sample = a.Wait(2 * 5000 + 3000, "{\"t\":\"health\",", "\"p\":{\"app\":[");
             Assert.DoesNotContain("\"gpu\"", sample);
             a.Send("health|{\"type\":\"x\",\"v\":1}");
