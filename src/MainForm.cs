@@ -114,7 +114,7 @@ class MainForm : Form
 
     void Failed(object s, CoreWebView2ProcessFailedEventArgs e)
     {
-        Diag.Log("tarayıcı süreci çöktü: " + e.ProcessFailedKind);
+        Diag.Log("tarayıcı süreci hatası: " + e.ProcessFailedKind);
         Health.Event("{\"type\":\"process-failed\",\"kind\":\"" + e.ProcessFailedKind + "\"}");
         if (e.ProcessFailedKind == CoreWebView2ProcessFailedKind.GpuProcessExited) Hardware.GpuCrashed();
     }
