@@ -123,11 +123,17 @@ sealed class App : IDisposable
 
     public static string VisibleWindow(string title) { return Tool("xdotool", "search --onlyvisible --name ^" + title + "$").Split('\n')[0].Trim(); }
 
-    // Clicks at x, y inside the visible window of that title.
-    public static void Click(string title, int x, int y)
+    static string WaitWindow(string title)
     {
         string w = null;
         Assert.True(Until(() => (w = VisibleWindow(title)).Length > 0), "no window " + title);
+        return w;
+    }
+
+    // Clicks at x, y inside the visible window of that title.
+    public static void Click(string title, int x, int y)
+    {
+        string w = WaitWindow(title);
         var at = Regex.Match(Tool("xdotool", "getwindowgeometry " + w), @"Position: (\d+),(\d+)").Groups;
         Tool("xdotool", "mousemove " + (int.Parse(at[1].Value) + x) + " " + (int.Parse(at[2].Value) + y) + " click 1");
     }
@@ -137,8 +143,7 @@ sealed class App : IDisposable
     // lost, so it is pressed again after a few seconds without effect.
     public static void Key(string title, string key, Func<bool> done = null)
     {
-        string w = null;
-        Assert.True(Until(() => (w = VisibleWindow(title)).Length > 0), "no window " + title);
+        string w = WaitWindow(title);
         done = done ?? (() => VisibleWindow(title) != w);
         for (int i = 0; i < 5 && !done(); i++)
         {
