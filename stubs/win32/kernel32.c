@@ -1,11 +1,13 @@
 /* Stand-in for this machine (Linux, no Windows): the kernel32 functions that Chatkie P/Invokes, and
    only those, built as libkernel32.so beside the exe. OpenProcess, CloseHandle, GetProcessTimes,
-   K32GetProcessMemoryInfo and GetSystemTimes read /proc, so health samples are computed from this
-   machine's real figures; the others answer as Windows does when it has nothing to give. */
+   K32GetProcessMemoryInfo, GetSystemTimes and QueryFullProcessImageName read /proc, so health samples
+   are computed from this machine's real figures and a window's program is the real one; the others
+   answer as Windows does when it has nothing to give. */
 #include <stdint.h>
 #include <stdio.h>
 #include <string.h>
 #include <unistd.h>
+#include "utf16.h"
 
 typedef int BOOL;
 typedef int64_t FILETIME; /* 100 ns units */
@@ -31,7 +33,22 @@ void *OpenProcess(uint32_t rights, BOOL inherit, uint32_t pid)
 
 BOOL CloseHandle(void *h) { return h != NULL; }
 
-BOOL QueryFullProcessImageName(void *h, int flags, uint16_t *name, int *size) { (void)h; (void)flags; (void)name; (void)size; return 0; }
+/* The program's path from /proc/<pid>/exe; *size is the room in characters, then the path's length. */
+BOOL QueryFullProcessImageName(void *h, int flags, uint16_t *name, int *size)
+{
+    char p[64], path[4096];
+    uint16_t wide[4096];
+    ssize_t n;
+    int m;
+    (void)flags;
+    snprintf(p, sizeof p, "/proc/%d/exe", pid_of(h));
+    if ((n = readlink(p, path, sizeof path)) <= 0) return 0;
+    m = utf16((const unsigned char *)path, (size_t)n, wide, 4096);
+    if (m >= *size) return 0;
+    memcpy(name, wide, (m + 1) * sizeof(uint16_t));
+    *size = m;
+    return 1;
+}
 
 void *CreateEvent(void *attr, BOOL manual, BOOL initial, const char *name) { (void)attr; (void)manual; (void)initial; (void)name; return NULL; }
 
