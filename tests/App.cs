@@ -97,7 +97,7 @@ sealed class App : IDisposable
 
     public static string Tool(string file, string args)
     {
-        using (var p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true }))
+        using (var p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8 }))
         {
             string o = p.StandardOutput.ReadToEnd();
             p.WaitForExit();

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -149,6 +150,58 @@ public class MainWindowTests
         }
     }
 
+    // Another program's windows are X windows here: xmessage stands for the window to share and the game.
+    static Process Xmessage(string title, string geometry, out string window)
+    {
+        var p = Process.Start(new ProcessStartInfo("xmessage", "-title " + title + " -geometry " + geometry + " " + title) { UseShellExecute = false });
+        string w = null;
+        Assert.True(App.Until(() => (w = App.VisibleWindow(title)).Length > 0), "no xmessage");
+        window = w;
+        return p;
+    }
+
+    static string Title(string window) { return App.Tool("xdotool", "getwindowname " + window).Trim(); }
+
+    [Fact]
+    public void Window_share_lists_another_program_marks_its_title_and_opens_it_as_a_game()
+    {
+        string h, o;
+        using (var t = new Temp())
+        using (var x = Xmessage("xmessage", "400x200+10+10", out h))
+        using (var other = Xmessage("ekran-kaydi", "300x200+500+10", out o))
+        using (var a = new App(t))
+            try
+            {
+                a.Wait("\"t\":\"hello\"");
+                a.Send("cap-list");
+                string list = a.Wait("{\"t\":\"cap-list\"");
+                Assert.Contains("{\"h\":\"" + h + "\",\"title\":\"xmessage\",\"app\":\"xmessage\",\"min\":false,\"pid\":" + x.Id + ",\"full\":false,", list);
+                Assert.DoesNotContain("\"title\":\"Chatkie\"", list);
+                // The chosen window gets the mark; another window's mark is neutralised, until cap-stop.
+                a.Send("cap-pick|win|" + h);
+                a.Wait("{\"t\":\"cap-pick\",\"ok\":true}");
+                Assert.Equal("xmessage (ekran)", Title(h));
+                Assert.Equal("еkran-kaydi", Title(o));
+                a.Send("cap-stop");
+                Assert.True(App.Until(() => Title(h) == "xmessage"), "title not restored");
+                Assert.Equal("ekran-kaydi", Title(o));
+                // Only a window that fills the screen opens as a game; an unknown handle is refused.
+                foreach (string w in new[] { "12345", h })
+                {
+                    a.Send("cap-open|" + w);
+                    a.Wait(10000, "{\"t\":\"cap-open\",\"ok\":false}");
+                }
+                int[] size = App.ScreenSize();
+                App.Tool("xdotool", "windowmove " + h + " 0 0 windowsize " + h + " " + size[0] + " " + size[1]);
+                a.Send("cap-open|" + h);
+                a.Wait(10000, "{\"t\":\"cap-open\",\"ok\":true}");
+                a.Send("game");
+                a.Wait("{\"t\":\"game\",\"name\":\"xmessage\",\"pid\":" + x.Id + "}");
+                a.Quit();
+            }
+            finally { x.Kill(); other.Kill(); }
+    }
+
     [Fact]
     public void Health_is_sampled_from_proc_recorded_read_back_and_exported()
     {
@@ -156,10 +209,9 @@ public class MainWindowTests
         using (var a = new App(t))
         {
             a.Wait("\"t\":\"hello\"");
-            // The GPU meter runs, but its counters (pdh) are Windows': samples carry no "gpu" here.
+            // The GPU meter reads the GPU Engine counter, which has no instances here: every engine is idle.
             a.Send("health-panel|1");
-            string sample = a.Wait(2 * 5000 + 3000, "{\"t\":\"health\",", "\"p\":{\"app\":[");
-            Assert.DoesNotContain("\"gpu\"", sample);
+            a.Wait(3 * 5000, "{\"t\":\"health\",", "\"p\":{\"app\":[", "\"gpu\":{\"d3\":0,\"enc\":0,\"dec\":0,\"m3\":0,\"me\":0}");
             a.Send("health|{\"type\":\"x\",\"v\":1}");
             a.Send("health|nope");
             a.Send("health-tail");
