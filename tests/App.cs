@@ -29,16 +29,17 @@ sealed class App : IDisposable
     public static readonly string Bin = Path.Combine(Root, "bin/Debug/net48");
     public static readonly string OldExe = Path.Combine(Root, "tests/bin/old/Chatkie.exe");
     public readonly Process P;
-    readonly List<string> lines = new List<string>();
+    readonly List<string> lines = new List<string>(), errors = new List<string>();
     int seen;
-    bool closed;
+    bool closed, errorsClosed;
 
     // env: added to (or, with a null value, removed from) HOME, SOHBETCI_DATA and LD_LIBRARY_PATH.
     public App(Temp t, string[] args = null, string exe = null, params string[] env)
     {
         var si = new ProcessStartInfo("mono", "\"" + (exe ?? Path.Combine(Bin, "Chatkie.exe")) + "\" " + string.Join(" ", args ?? new string[0]))
         {
-            UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8
+            UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8,
+            RedirectStandardError = true, StandardErrorEncoding = Encoding.UTF8
         };
         si.EnvironmentVariables["HOME"] = t.Dir;
         si.EnvironmentVariables["SOHBETCI_DATA"] = t.Data;
@@ -47,7 +48,24 @@ sealed class App : IDisposable
             if (env[i + 1] == null) si.EnvironmentVariables.Remove(env[i]); else si.EnvironmentVariables[env[i]] = env[i + 1];
         P = Process.Start(si);
         P.OutputDataReceived += (s, e) => { lock (lines) { if (e.Data != null) lines.Add(e.Data); else closed = true; Monitor.PulseAll(lines); } };
+        P.ErrorDataReceived += (s, e) => { lock (errors) { if (e.Data != null) errors.Add(e.Data); else errorsClosed = true; Monitor.PulseAll(errors); } };
         P.BeginOutputReadLine();
+        P.BeginErrorReadLine();
+    }
+
+    // What the run printed and its standard error (all of it, once the run has ended), for a failure's message.
+    public string Said
+    {
+        get
+        {
+            string err;
+            lock (errors)
+            {
+                if (P.HasExited) while (!errorsClosed && Monitor.Wait(errors, 2000)) { }
+                err = string.Join("\n", errors);
+            }
+            return "output:\n" + All + "\nstandard error:\n" + err + (P.HasExited ? "\nexited with " + P.ExitCode : "");
+        }
     }
 
     public void Send(string line)
@@ -67,7 +85,7 @@ sealed class App : IDisposable
                 for (int i = seen; i < lines.Count; i++)
                     if (parts.All(lines[i].Contains)) { seen = i + 1; return lines[i]; }
                 var left = end - DateTime.UtcNow;
-                Assert.True(left > TimeSpan.Zero, "no line with " + string.Join(" + ", parts) + " in:\n" + string.Join("\n", lines));
+                if (left <= TimeSpan.Zero) Assert.Fail("no line with " + string.Join(" + ", parts) + " in " + Said);
                 Monitor.Wait(lines, left);
             }
     }
@@ -123,15 +141,17 @@ sealed class App : IDisposable
 
     public static string VisibleWindow(string title) { return Tool("xdotool", "search --onlyvisible --name ^" + title + "$").Split('\n')[0].Trim(); }
 
-    static string WaitWindow(string title)
+    // This run's visible window of that title. A slow or busy machine gets a minute, while the run lives;
+    // a run that has ended fails at once, with what it printed.
+    string WaitWindow(string title)
     {
         string w = null;
-        Assert.True(Until(() => (w = VisibleWindow(title)).Length > 0), "no window " + title);
+        if (!Until(() => (w = VisibleWindow(title)).Length > 0 || P.HasExited, 60000) || w.Length == 0) Assert.Fail("no window " + title + ", " + Said);
         return w;
     }
 
     // Clicks at x, y inside the visible window of that title.
-    public static void Click(string title, int x, int y)
+    public void Click(string title, int x, int y)
     {
         string w = WaitWindow(title);
         var at = Regex.Match(Tool("xdotool", "getwindowgeometry " + w), @"Position: (\d+),(\d+)").Groups;
@@ -141,7 +161,7 @@ sealed class App : IDisposable
     // Answers the visible window of that title with a key, as a user would, until done() holds (by
     // default: that window is gone). A key that comes while the new window is still being set up is
     // lost, so it is pressed again after a few seconds without effect.
-    public static void Key(string title, string key, Func<bool> done = null)
+    public void Key(string title, string key, Func<bool> done = null)
     {
         string w = WaitWindow(title);
         done = done ?? (() => VisibleWindow(title) != w);

@@ -39,9 +39,9 @@ public class InstallTests
             using (var a = new App(t, env: Root(t)))
             {
                 // The first option, "start at login", sits 24 px in and 118 px down; it starts on.
-                if (!autostart) { Thread.Sleep(2000); App.Click("Lordanex", 33, 132); }
-                App.Key("Lordanex", "Return", () => File.Exists(Exe(t)));
-                App.Key("Lordanex", "Return");
+                if (!autostart) { Thread.Sleep(2000); a.Click("Lordanex", 33, 132); }
+                a.Key("Lordanex", "Return", () => File.Exists(Exe(t)));
+                a.Key("Lordanex", "Return");
                 Assert.Contains("\"installed\":true,\"noAutostart\":" + (!autostart).ToString().ToLowerInvariant(), a.Wait("\"t\":\"hello\""));
                 Assert.Equal(autostart ? "\"" + Exe(t) + "\" --tray" : null, Reg(t, Run, "Lordanex-test"));
                 Assert.Equal("\"" + Exe(t) + "\" --uninstall", Reg(t, Uninst, "UninstallString"));
@@ -56,7 +56,7 @@ public class InstallTests
         {
             using (var a = new App(t, env: Root(t)))
             {
-                App.Key("Lordanex", "Escape");
+                a.Key("Lordanex", "Escape");
                 Assert.True(a.P.WaitForExit(10000));
             }
             Assert.Empty(Directory.GetFileSystemEntries(t.Dir));
@@ -118,10 +118,10 @@ public class InstallTests
                 Assert.NotNull(Reg(t, Run, "Lordanex-test"));
                 using (var a = new App(t, new[] { "--uninstall" }, Exe(t), Root(t)))
                 {
-                    App.Key("Lordanex", "Return");
-                    App.Key("Lordanex", deleteData ? "Return" : "Escape");
+                    a.Key("Lordanex", "Return");
+                    a.Key("Lordanex", deleteData ? "Return" : "Escape");
                     // The running exe cannot delete itself: the last dialog offers its folder.
-                    App.Key("Lordanex", "Escape");
+                    a.Key("Lordanex", "Escape");
                     Assert.True(a.P.WaitForExit(10000));
                 }
                 Assert.Null(Reg(t, Uninst, "DisplayName"));
@@ -137,8 +137,8 @@ public class InstallTests
         using (var a = new App(t, env: new[] { "SOHBETCI_DATA", null, "TALKIE_NO_UPDATE", "1" }))
         {
             string exe = t.Path2(".local", "share", "Programs", "Lordanex", "Lordanex.exe");
-            App.Key("Lordanex", "Return", () => File.Exists(exe));
-            App.Key("Lordanex", "Return");
+            a.Key("Lordanex", "Return", () => File.Exists(exe));
+            a.Key("Lordanex", "Return");
             a.Wait("\"t\":\"hello\",", "\"installed\":true");
             foreach (string scheme in new[] { "chatkie", "talkie" })
                 Assert.Equal("\"" + exe + "\" --link \"%1\"", Reg(t, @"Software\Classes\" + scheme + @"\shell\open\command", ""));
