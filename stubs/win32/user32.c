@@ -216,7 +216,7 @@ int GetWindowText(void *h, uint16_t *text, int max)
     return n;
 }
 
-/* GWL_EXSTYLE (-20): override-redirect windows (menus, tooltips, docks) count as WS_EX_TOOLWINDOW. */
+/* GWL_EXSTYLE (-20): override-redirect windows (menus, tooltips) count as WS_EX_TOOLWINDOW. */
 int GetWindowLong(void *h, int i)
 {
     XWindowAttributes a;
