@@ -305,7 +305,7 @@ static class CapSources
         }
         if (kind == "win")
         {
-            if (!IsWindow(hwnd)) return false;
+            if (!IsWindow(hwnd)) { Restore(); return false; } // kapanmis hedef: notrlenen basliklar hemen geri alinir
             if (IsIconic(hwnd)) ShowWindow(hwnd, 9 /*SW_RESTORE*/);
             string t = Title(hwnd);
             if (t.IndexOf(Mark, StringComparison.Ordinal) < 0)
