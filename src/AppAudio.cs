@@ -10,7 +10,7 @@ internal partial class AppAudio
 {
     readonly System.Action<string> post;
     volatile bool run;
-    System.Threading.Thread th;
+    volatile System.Threading.Thread th;
     int target; // 0 = Chatkie hariç tüm sistem, >0 = yalnız bu pid
 
     public AppAudio(System.Action<string> post) { this.post = post; }
@@ -26,7 +26,7 @@ internal partial class AppAudio
 
     public void Start(int targetPid = 0)
     {
-        // Stopping first keeps at most one capture thread, and target is changed only after the
+        // Stopping first keeps at most one capture loop, and target is changed only after the
         // old loop has been told to end.
         Stop();
         target = targetPid;
@@ -44,8 +44,10 @@ internal partial class AppAudio
     {
         run = false;
         var t = th; th = null;
-        // The wait is bounded because the loop rechecks run at least every 50 ms. Joining from the
-        // capture thread itself would deadlock, so that case only clears the flag.
+        // The wait is bounded because the loop rechecks run at least every 50 ms. A thread still
+        // waiting for activation (up to 5 s) may outlast it: its loop ends as soon as th is another
+        // thread. Joining from the capture thread itself would deadlock, so that case only clears
+        // the flag.
         if (t != null && t != System.Threading.Thread.CurrentThread) t.Join(1500);
     }
 
@@ -188,13 +190,13 @@ internal partial class AppAudio
 
             var acc = new MemoryStream();
             var sw = Stopwatch.StartNew();
-            while (run)
+            while (run && th == System.Threading.Thread.CurrentThread)
             {
                 // The 50 ms timeout rechecks run even when no packets arrive. The wait result is
                 // ignored because the drain loop below finds out whether data is there.
                 WaitForSingleObject(evt, 50);
                 uint pkt;
-                while (run && cap.GetNextPacketSize(out pkt) >= 0 && pkt > 0)
+                while (run && th == System.Threading.Thread.CurrentThread && cap.GetNextPacketSize(out pkt) >= 0 && pkt > 0)
                 {
                     IntPtr data; uint frames, flags; ulong dpos, qpc;
                     if (cap.GetBuffer(out data, out frames, out flags, out dpos, out qpc) < 0) break;
